@@ -13,7 +13,7 @@ namespace RentaRel.MSNMessenger
         {
             int serverTimeout = GetOptions("Internet", "MSN Messenger Options").get_PropertyAsInteger("ServerTimeout") * 1000;
             string account = ExpandProperty("Username");
-            string password = GetString("Token");
+            string password = Context.DecryptString(GetString("Token"));
 
             string[] recipients = ExpandProperty("Recipients").Split(new string[]{Environment.NewLine}, StringSplitOptions.RemoveEmptyEntries);
             string message = ExpandProperty("Message");
@@ -56,7 +56,7 @@ namespace RentaRel.MSNMessenger
 
         private void SetConnectionOptions(MessengerFacade messenger, IPropertyStore msnOptions)
         {
-            string server = msnOptions.get_PropertyAsString("MSNServer");
+            string server = msnOptions["MSNServer"];
             if (!string.IsNullOrEmpty(server))
             {
                 messenger.MSNServer = server;
@@ -71,9 +71,9 @@ namespace RentaRel.MSNMessenger
             if (msnOptions.get_PropertyAsBoolean("UseProxySocks4") || msnOptions.get_PropertyAsBoolean("UseProxySocks5"))
             {
                 bool socks4 = msnOptions.get_PropertyAsBoolean("UseProxySocks4");
-                string host = msnOptions.get_PropertyAsString("ProxyHost");
-                string proxyUsername = msnOptions.get_PropertyAsString("ProxyUsername");
-                string proxyPassword = Context.DecryptString(msnOptions.get_PropertyAsString("ProxyToken"));
+                string host = msnOptions["ProxyHost"];
+                string proxyUsername = msnOptions["ProxyUsername"];
+                string proxyPassword = Context.DecryptString(msnOptions["ProxyToken"]);
 
                 messenger.SetProxy(host, socks4, proxyUsername, proxyPassword);
             }

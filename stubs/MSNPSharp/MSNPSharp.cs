@@ -1,0 +1,255 @@
+// Stand-in for the MSNPSharp MSN client library, which NuGet does not serve: only the members that
+// MessengerFacade calls. It speaks a small line protocol of its own with the server stand-in, stubs/MsnServer:
+// USR account password, SYN, MSG contact base64-text and OUT, each answered by OK (and the contacts for SYN)
+// or by an error code, 911 for a wrong account or password.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace MSNPSharp
+{
+    public enum ProxyType { Socks4, Socks5 }
+
+    public enum MPOP { KeepOnline }
+
+    public static class Settings
+    {
+        public static string SavePath { get; set; }
+    }
+
+    public class ExceptionEventArgs : EventArgs
+    {
+        public ExceptionEventArgs(Exception exception)
+        {
+            Exception = exception;
+        }
+
+        public Exception Exception { get; private set; }
+    }
+
+    public class MSNErrorEventArgs : EventArgs
+    {
+        public MSNErrorEventArgs(int msnError)
+        {
+            MSNError = msnError;
+        }
+
+        public int MSNError { get; private set; }
+    }
+
+    public class ConnectivitySettings
+    {
+        public ConnectivitySettings()
+        {
+            Port = 1863;
+        }
+
+        public string Host { get; set; }
+        public int Port { get; set; }
+        public string ProxyHost { get; set; }
+        public string ProxyUsername { get; set; }
+        public string ProxyPassword { get; set; }
+        public ProxyType ProxyType { get; set; }
+    }
+
+    public class Credentials
+    {
+        public string Account { get; set; }
+        public string Password { get; set; }
+    }
+
+    public class TextMessage
+    {
+        public TextMessage(string text)
+        {
+            Text = text;
+        }
+
+        public string Text { get; private set; }
+    }
+
+    public class Contact
+    {
+        public Contact(string mail)
+        {
+            Mail = mail;
+        }
+
+        public string Mail { get; private set; }
+    }
+
+    public class Owner : Contact
+    {
+        NSMessageHandler _nameserver;
+
+        internal Owner(NSMessageHandler nameserver, string mail) : base(mail)
+        {
+            _nameserver = nameserver;
+            MachineGuid = Guid.NewGuid();
+        }
+
+        public string EpName { get; set; }
+        public MPOP MPOPMode { get; set; }
+        public Guid MachineGuid { get; private set; }
+
+        public void SignoutFrom(Guid machineGuid)
+        {
+            _nameserver.SignOut();
+        }
+
+        public void SignoutFromEverywhere()
+        {
+            _nameserver.SignOut();
+        }
+    }
+
+    public class ContactList
+    {
+        Dictionary<string, Contact> _contacts = new Dictionary<string, Contact>(StringComparer.OrdinalIgnoreCase);
+
+        public Owner Owner { get; internal set; }
+
+        public Contact GetContact(string account)
+        {
+            Contact contact;
+            _contacts.TryGetValue(account, out contact);
+            return contact;
+        }
+
+        internal void Add(string account)
+        {
+            _contacts[account] = new Contact(account);
+        }
+    }
+
+    public class OIMService
+    {
+        NSMessageHandler _nameserver;
+
+        internal OIMService(NSMessageHandler nameserver)
+        {
+            _nameserver = nameserver;
+        }
+
+        public void SendOIMMessage(Contact contact, TextMessage message)
+        {
+            _nameserver.Send("MSG " + contact.Mail + " " + Convert.ToBase64String(Encoding.UTF8.GetBytes(message.Text)));
+        }
+    }
+
+    public class NSMessageHandler
+    {
+        Messenger _messenger;
+        TcpClient _client;
+        StreamReader _reader;
+        StreamWriter _writer;
+
+        internal NSMessageHandler(Messenger messenger)
+        {
+            _messenger = messenger;
+        }
+
+        public bool BotMode { get; set; }
+        public bool AutoSynchronize { get; set; }
+
+        public event EventHandler<EventArgs> SignedIn;
+        public event EventHandler<ExceptionEventArgs> AuthenticationError;
+        public event EventHandler<MSNErrorEventArgs> ServerErrorReceived;
+        public event EventHandler<ExceptionEventArgs> ExceptionOccurred;
+
+        internal void SignIn()
+        {
+            try
+            {
+                ConnectivitySettings settings = _messenger.ConnectivitySettings;
+                _client = new TcpClient(settings.Host, settings.Port);
+                _reader = new StreamReader(_client.GetStream());
+                _writer = new StreamWriter(_client.GetStream());
+                _writer.AutoFlush = true;
+
+                Credentials credentials = _messenger.Credentials;
+                string reply = Send("USR " + credentials.Account + " " + credentials.Password);
+                if (reply != "OK")
+                {
+                    _client.Close();
+                    if (reply == "911")
+                    {
+                        AuthenticationError(this, new ExceptionEventArgs(new UnauthorizedAccessException("Incorrect account or password.")));
+                    }
+                    else
+                    {
+                        ServerErrorReceived(this, new MSNErrorEventArgs(int.Parse(reply)));
+                    }
+                    return;
+                }
+
+                _messenger.ContactList.Owner = new Owner(this, credentials.Account);
+                if (AutoSynchronize)
+                {
+                    string[] contacts = Send("SYN").Split(' ').Skip(1).ToArray();
+                    foreach (string contact in contacts)
+                    {
+                        _messenger.ContactList.Add(contact);
+                    }
+                    File.WriteAllLines(Path.Combine(Settings.SavePath, credentials.Account + ".mcl"), contacts);
+                }
+                _messenger.Connected = true;
+                SignedIn(this, EventArgs.Empty);
+            }
+            catch (Exception exception)
+            {
+                if (_client != null)
+                    _client.Close();
+                ExceptionOccurred(this, new ExceptionEventArgs(exception));
+            }
+        }
+
+        internal string Send(string command)
+        {
+            _writer.WriteLine(command);
+            return _reader.ReadLine();
+        }
+
+        internal void SignOut()
+        {
+            Send("OUT");
+            _client.Close();
+            _messenger.Connected = false;
+        }
+    }
+
+    public class Messenger
+    {
+        public Messenger()
+        {
+            Nameserver = new NSMessageHandler(this);
+            ConnectivitySettings = new ConnectivitySettings();
+            Credentials = new Credentials();
+            ContactList = new ContactList();
+            OIMService = new OIMService(Nameserver);
+        }
+
+        public NSMessageHandler Nameserver { get; private set; }
+        public ConnectivitySettings ConnectivitySettings { get; private set; }
+        public Credentials Credentials { get; private set; }
+        public ContactList ContactList { get; private set; }
+        public OIMService OIMService { get; private set; }
+        public bool Connected { get; internal set; }
+
+        public void Connect()
+        {
+            Thread thread = new Thread(Nameserver.SignIn);
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        public void CreateConversation()
+        {
+            // Conversations are not part of the stand-in's protocol: MessengerFacade sends offline messages.
+        }
+    }
+}
