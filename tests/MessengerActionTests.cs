@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using MsnService;
 using RentaRel.CustomActionApi;
@@ -111,6 +113,39 @@ namespace RentaRel.MSNMessenger.Tests
             Listen().Stop();
             Assert.False(_action.Execute());
             Assert.Contains("An exception has been thrown by the MSN library", _log.ToString());
+        }
+
+        [Theory]
+        [InlineData("proxypass", true)]
+        [InlineData("wrong", false)]
+        public void SignInGoesThroughTheSocks5Proxy(string proxyPassword, bool delivered)
+        {
+            _options["UseProxySocks5"] = "True";
+            _options["ProxyHost"] = "127.0.0.1";
+            _options["ProxyUsername"] = "proxyuser";
+            _options["ProxyToken"] = _context.EncryptString(proxyPassword);
+            Process proxy = Process.Start("microsocks", "-i 127.0.0.1 -p 1080 -u proxyuser -P proxypass");
+            try
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    try
+                    {
+                        new TcpClient("127.0.0.1", 1080).Close();
+                        break;
+                    }
+                    catch (SocketException)
+                    {
+                        Thread.Sleep(50);
+                    }
+                }
+                Assert.Equal(delivered, ExecuteAgainstServer());
+                Assert.Equal(delivered, _serverOutput.ToString().Contains("to alice@example.com"));
+            }
+            finally
+            {
+                proxy.Kill();
+            }
         }
 
         [Theory]

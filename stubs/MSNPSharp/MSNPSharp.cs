@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -166,7 +167,7 @@ namespace MSNPSharp
             try
             {
                 ConnectivitySettings settings = _messenger.ConnectivitySettings;
-                _client = new TcpClient(settings.Host, settings.Port);
+                _client = string.IsNullOrEmpty(settings.ProxyHost) ? new TcpClient(settings.Host, settings.Port) : ConnectThroughProxy(settings);
                 _reader = new StreamReader(_client.GetStream());
                 _writer = new StreamWriter(_client.GetStream());
                 _writer.AutoFlush = true;
@@ -219,6 +220,57 @@ namespace MSNPSharp
             Send("OUT");
             _client.Close();
             _messenger.Connected = false;
+        }
+
+        static TcpClient ConnectThroughProxy(ConnectivitySettings settings)
+        {
+            TcpClient client = new TcpClient(settings.ProxyHost, 1080);
+            NetworkStream stream = client.GetStream();
+            byte[] port = { (byte)(settings.Port >> 8), (byte)settings.Port };
+            if (settings.ProxyType == ProxyType.Socks4)
+            {
+                IPAddress address = Dns.GetHostAddresses(settings.Host).First(a => a.AddressFamily == AddressFamily.InterNetwork);
+                Write(stream, new byte[] { 4, 1 }, port, address.GetAddressBytes(), Encoding.UTF8.GetBytes(settings.ProxyUsername + "\0"));
+                if (Read(stream, 8)[1] != 90)
+                    throw new IOException("The SOCKS4 proxy refused the connection.");
+                return client;
+            }
+
+            byte method = string.IsNullOrEmpty(settings.ProxyUsername) ? (byte)0 : (byte)2;
+            Write(stream, new byte[] { 5, 1, method });
+            if (Read(stream, 2)[1] != method)
+                throw new IOException("The SOCKS5 proxy refused the authentication method.");
+            if (method == 2)
+            {
+                Write(stream, new byte[] { 1 }, Counted(settings.ProxyUsername), Counted(settings.ProxyPassword));
+                if (Read(stream, 2)[1] != 0)
+                    throw new IOException("The SOCKS5 proxy refused the username or password.");
+            }
+            Write(stream, new byte[] { 5, 1, 0, 3 }, Counted(settings.Host), port);
+            byte[] reply = Read(stream, 4);
+            if (reply[1] != 0)
+                throw new IOException("The SOCKS5 proxy refused the connection.");
+            Read(stream, reply[3] == 1 ? 6 : reply[3] == 4 ? 18 : Read(stream, 1)[0] + 2);
+            return client;
+        }
+
+        static byte[] Counted(string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text ?? "");
+            return new byte[] { (byte)bytes.Length }.Concat(bytes).ToArray();
+        }
+
+        static void Write(Stream stream, params byte[][] parts)
+        {
+            byte[] request = parts.SelectMany(part => part).ToArray();
+            stream.Write(request, 0, request.Length);
+        }
+
+        static byte[] Read(Stream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            stream.ReadExactly(buffer, 0, count);
+            return buffer;
         }
     }
 
