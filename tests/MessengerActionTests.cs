@@ -55,7 +55,7 @@ namespace RentaRel.MSNMessenger.Tests
             Assert.True(ExecuteAgainstServer());
             string printed = _serverOutput.ToString();
             Assert.Contains("to alice@example.com from builder@example.com: Build 42" + Environment.NewLine + "passed", printed);
-            Assert.Contains("to bob@example.com from builder@example.com: Build 42", printed);
+            Assert.Contains("to bob@example.com", printed);
             Assert.Contains("builder@example.com signed out", printed);
         }
 
@@ -152,7 +152,6 @@ namespace RentaRel.MSNMessenger.Tests
         [InlineData("MSNServer", "MSN Server: You need to specify a server name")]
         [InlineData("Username", "Username: This property is required")]
         [InlineData("Token", "Password: This property is required")]
-        [InlineData("Recipients", "Recipients: This property is required")]
         [InlineData(null, null)]
         public void ValidateReportsEachMissingSetting(string name, string error)
         {

@@ -31,26 +31,15 @@ namespace RentaRel.CustomActionApi
     public abstract class StandardAction
     {
         Dictionary<string, IPropertyStore> _options = new Dictionary<string, IPropertyStore>();
-        Dictionary<string, object> _properties = new Dictionary<string, object>();
-        List<string> _validationErrors = new List<string>();
+        protected StandardAction()
+        {
+            Properties = new Dictionary<string, object>();
+            ValidationErrors = new List<string>();
+        }
 
         public ICustomActionExecuteContext Context { get; set; }
-
-        public IDictionary<string, object> Properties
-        {
-            get
-            {
-                return _properties;
-            }
-        }
-
-        public IList<string> ValidationErrors
-        {
-            get
-            {
-                return _validationErrors;
-            }
-        }
+        public IDictionary<string, object> Properties { get; private set; }
+        public IList<string> ValidationErrors { get; private set; }
 
         public abstract bool Execute();
 
@@ -75,7 +64,7 @@ namespace RentaRel.CustomActionApi
         public string GetString(string name)
         {
             object value;
-            return _properties.TryGetValue(name, out value) ? Convert.ToString(value) : "";
+            return Properties.TryGetValue(name, out value) ? Convert.ToString(value) : "";
         }
 
         public string ExpandProperty(string name)
@@ -85,7 +74,7 @@ namespace RentaRel.CustomActionApi
 
         public object GetProperty(string name)
         {
-            return _properties[name];
+            return Properties[name];
         }
 
         public void SendMessage(string text, MessageType type)
@@ -95,7 +84,7 @@ namespace RentaRel.CustomActionApi
 
         public void SendValidationError(string property, string message)
         {
-            _validationErrors.Add(property + ": " + message);
+            ValidationErrors.Add(property + ": " + message);
         }
 
         public void ValidateNonEmptyProperty(string name)

@@ -1,7 +1,6 @@
-// Stand-in for the MSNPSharp MSN client library, which NuGet does not serve: only the members that
-// MessengerFacade calls. It speaks a small line protocol of its own with the server stand-in, stubs/MsnServer:
-// USR account password, SYN, MSG contact base64-text and OUT, each answered by OK (and the contacts for SYN)
-// or by an error code, 911 for a wrong account or password.
+// Stand-in for the MSNPSharp MSN client library, which NuGet does not serve: only the members MessengerFacade calls.
+// Its line protocol, shared with stubs/MsnServer: USR account password, SYN, MSG contact base64-text and OUT, each
+// answered by OK (with the contacts for SYN) or an error code, 911 for a wrong account or password.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -301,7 +300,7 @@ namespace MSNPSharp
 
         public void CreateConversation()
         {
-            // Conversations are not part of the stand-in's protocol: MessengerFacade sends offline messages.
+            // MessengerFacade sends offline messages: the stand-in has no conversations.
         }
     }
 }
