@@ -31,6 +31,7 @@ namespace RentaRel.CustomActionApi
     public abstract class StandardAction
     {
         Dictionary<string, IPropertyStore> _options = new Dictionary<string, IPropertyStore>();
+
         protected StandardAction()
         {
             Properties = new Dictionary<string, object>();
