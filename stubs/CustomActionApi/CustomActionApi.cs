@@ -8,7 +8,7 @@ using RentaRel.CustomActionApi.Interop;
 
 namespace RentaRel.CustomActionApi.Interop
 {
-    // Binds the [TypeIdentifier] of IPropertyStore (linked in from src/FBMSNMessenger.cs) to this plain attribute: this
+    // Binds the [TypeIdentifier] of IPropertyStore (linked in from src/IPropertyStore.cs) to this plain attribute: this
     // runtime has no COM type equivalence, and the compiler hides a type marked with the real one from other assemblies.
     class TypeIdentifierAttribute : Attribute
     {
